@@ -1,0 +1,15 @@
+using J2534DotNet;
+using LTP_CORE;
+using ServerConnector;
+using System.Xml.XPath;
+
+using static IXRERIA.DB;
+using static IXRERIA.Logger;
+
+namespace IXRERIA
+{
+	public class OBD
+	{
+		private ELM327 elm;
+	}
+}
