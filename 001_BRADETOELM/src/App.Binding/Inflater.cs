@@ -72,16 +72,16 @@ namespace App.Binding
 				else if (this.blockType == 6)
 				{
 					this.storedRemaining = 0;
-					this.table = InflateTables.bxv;
+					this.table = DeflateTables.FixedTrees;
 					this.endOfBlock = false;
 				}
 				else if (this.blockType == 5)
 				{
-					TableEntry[] literals;
-					TableEntry[] distances;
+					HuffmanCode[] literals;
+					HuffmanCode[] distances;
 					this.ReadDynamicTables(this.reader, out literals, out distances);
 					this.storedRemaining = 0;
-					this.table = InflateTables.byf(literals, distances);
+					this.table = DeflateTables.BuildTrees(literals, distances);
 					this.endOfBlock = false;
 				}
 				this.blockEnd = this.reader.BitPosition;
@@ -111,7 +111,7 @@ namespace App.Binding
 					}
 					while (count > 0)
 					{
-						int symbol = Inflater.InflateStream.DecodeSymbol(this.reader, this.table.bzg);
+						int symbol = Inflater.InflateStream.DecodeSymbol(this.reader, this.table.Literals);
 						this.endOfBlock = (symbol == 256);
 						if (this.endOfBlock)
 						{
@@ -126,7 +126,7 @@ namespace App.Binding
 						else if (symbol <= 285)
 						{
 							int length = Inflater.InflateStream.DecodeLength(this.reader, symbol);
-							this.matchDistance = Inflater.InflateStream.DecodeDistance(this.reader, this.table.bzh);
+							this.matchDistance = Inflater.InflateStream.DecodeDistance(this.reader, this.table.Distances);
 							this.matchLength = length;
 							this.CopyMatch(buffer, ref offset, ref count);
 						}
@@ -177,20 +177,20 @@ namespace App.Binding
 				}
 			}
 
-			private static int DecodeSymbol(Inflater.BitReader reader, HuffmanNode node)
+			private static int DecodeSymbol(Inflater.BitReader reader, HuffmanTree node)
 			{
-				while (node != null && !node.bzc)
+				while (node != null && !node.IsLeaf)
 				{
-					node = ((reader.ReadBits(1) > 0) ? node.bzf : node.bze);
+					node = ((reader.ReadBits(1) > 0) ? node.One : node.Zero);
 				}
-				return node.bzd;
+				return node.Symbol;
 			}
 
 			private static int DecodeLength(Inflater.BitReader reader, int symbol)
 			{
 				int baseLength;
 				int extraBits;
-				InflateTables.byi(symbol, out baseLength, out extraBits);
+				DeflateTables.GetLengthBase(symbol, out baseLength, out extraBits);
 				if (extraBits > 0)
 				{
 					return baseLength + reader.ReadBits(extraBits);
@@ -198,11 +198,11 @@ namespace App.Binding
 				return baseLength;
 			}
 
-			private static int DecodeDistance(Inflater.BitReader reader, HuffmanNode node)
+			private static int DecodeDistance(Inflater.BitReader reader, HuffmanTree node)
 			{
 				int symbol = Inflater.InflateStream.DecodeSymbol(reader, node);
-				int baseDistance = InflateTables.bxz[symbol];
-				int extraBits = InflateTables.bya[symbol];
+				int baseDistance = DeflateTables.DistanceBase[symbol];
+				int extraBits = DeflateTables.DistanceExtraBits[symbol];
 				if (extraBits <= 0)
 				{
 					return baseDistance;
@@ -210,34 +210,34 @@ namespace App.Binding
 				return baseDistance + reader.ReadBits(extraBits);
 			}
 
-			private void ReadDynamicTables(Inflater.BitReader reader, out TableEntry[] literals, out TableEntry[] distances)
+			private void ReadDynamicTables(Inflater.BitReader reader, out HuffmanCode[] literals, out HuffmanCode[] distances)
 			{
 				int literalCount = reader.ReadBits(5) + 257;
 				int distanceCount = reader.ReadBits(5) + 1;
 				int codeLengthCount = reader.ReadBits(4) + 4;
-				int[] order = InflateTables.bxw;
+				int[] order = DeflateTables.CodeLengthOrder;
 				int[] codeLengthLengths = new int[19];
 				for (int i = 0; i < codeLengthCount; i++)
 				{
 					codeLengthLengths[order[i]] = reader.ReadBits(3);
 				}
-				HuffmanNode codeLengthTree = InflateTables.byg(InflateTables.byd(codeLengthLengths));
+				HuffmanTree codeLengthTree = DeflateTables.BuildTree(DeflateTables.CreateCodeTable(codeLengthLengths));
 				int[] lengths = Inflater.InflateStream.ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
-				literals = new TableEntry[literalCount];
+				literals = new HuffmanCode[literalCount];
 				for (int i = 0; i < literalCount; i++)
 				{
-					literals[i].bzb = lengths[i];
+					literals[i].Length = lengths[i];
 				}
-				InflateTables.bye(literals);
-				distances = new TableEntry[distanceCount];
+				DeflateTables.AssignCanonicalCodes(literals);
+				distances = new HuffmanCode[distanceCount];
 				for (int i = 0; i < distanceCount; i++)
 				{
-					distances[i].bzb = lengths[i + literalCount];
+					distances[i].Length = lengths[i + literalCount];
 				}
-				InflateTables.bye(distances);
+				DeflateTables.AssignCanonicalCodes(distances);
 			}
 
-			private static int[] ReadCodeLengths(Inflater.BitReader reader, HuffmanNode tree, int count)
+			private static int[] ReadCodeLengths(Inflater.BitReader reader, HuffmanTree tree, int count)
 			{
 				int[] lengths = new int[count];
 				int index = 0;
@@ -274,7 +274,7 @@ namespace App.Binding
 
 			private Inflater.BitReader reader;
 
-			private HuffmanTable table;
+			private TreePair table;
 
 			private bool isFinalBlock;
 

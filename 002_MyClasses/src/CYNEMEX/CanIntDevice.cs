@@ -424,7 +424,7 @@ namespace CYNEMEX
             try
             {
                 STM_DataReceivedEvent?.Invoke("SetStatus" + status_byte + val);
-                this.Request(Commands.Set_Dev_Stat, "SetStatus" + status_byte + val);
+                this.Request(Commands.Set_Dev_Stat, status_byte + val);
             }
             catch (Exception ex)
             {
@@ -493,7 +493,7 @@ namespace CYNEMEX
             }
             catch (TimeoutException)
             {
-                STM_DataReceivedEvent?.Invoke(TextDecoder.DecryptText("", 58618));
+                STM_DataReceivedEvent?.Invoke(StringDecoder.Decrypt("", 58618));
             }
             catch (Exception ex)
             {
@@ -736,16 +736,16 @@ namespace CYNEMEX
                     port_COM.WriteTimeout = DataTables.GetInt(182);
                     return true;
                 }
-                else if (name.Contains(TextDecoder.DecryptText("", 63404)))
+                else if (name.Contains(StringDecoder.Decrypt("", 63404)))
                 {
-                    STM_DataReceivedEvent?.Invoke(TextDecoder.DecryptText("", 58708));
+                    STM_DataReceivedEvent?.Invoke(StringDecoder.Decrypt("", 58708));
                     port_COM.ReadTimeout = DataTables.GetInt(181);
                     port_COM.WriteTimeout = DataTables.GetInt(182);
                     return true;
                 }
-                else if (name.Contains(TextDecoder.DecryptText("", 62416)))
+                else if (name.Contains(StringDecoder.Decrypt("", 62416)))
                 {
-                    STM_DataReceivedEvent?.Invoke(TextDecoder.DecryptText("", 59718));
+                    STM_DataReceivedEvent?.Invoke(StringDecoder.Decrypt("", 59718));
                     port_COM.ReadTimeout = DataTables.GetInt(181);
                     port_COM.WriteTimeout = DataTables.GetInt(182);
                     return true;

@@ -65,7 +65,7 @@ class DiagSession
 
     public bool ReadResponse()
     {
-        List<Byte> req = _can.Request("ECU: ", "Upload ECUs list" + " Id: " + ID_INTERFACE.ToString("X2"));
+        List<Byte> req = _can.Request(Commands.ECU_List, "00" + ID_INTERFACE.ToString("X2"));
         if (req != null)
         {
 

@@ -37,7 +37,7 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
         Object value, System.Globalization.CultureInfo culture) {
         
         for (int i=0; i < match.Length; i++) {
-            if (match[i].GetType().Equals(value.GetType())) {
+            if (match[i].FieldType.Equals(value.GetType())) {
                 return match[i];
             }
         }
@@ -71,7 +71,7 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
         Type returnType, Type[] indexes, System.Reflection.ParameterModifier[] modifiers) {
         
         foreach (PropertyInfo property in match) {
-            if (property.GetType().Equals(returnType)) {
+            if (property.PropertyType.Equals(returnType)) {
                 if (ParametersMatch(property.GetIndexParameters(), indexes)) {
                     return property;
                 }

@@ -46,7 +46,7 @@ internal class TypeReference : NamedMemberRef {
     public virtual string QualifiedName {
         get {
             if (qualifiedName == null) {
-                qualifiedName = base.FullName + StringDecoder.Decrypt("", 60344) + Scope.Name;
+                qualifiedName = base.FullName + StringDecoder.Decrypt("\uEB94\uEB98", 60344) + Scope.Name;
             }
             return qualifiedName;
         }
@@ -103,13 +103,13 @@ internal sealed class ArrayTypeReference : WrappedTypeReference {
 
     public override string FullName {
         get {
-            return string.Concat(base.FullName, StringDecoder.Decrypt("", 63554));
+            return string.Concat(base.FullName, StringDecoder.Decrypt("\uF819\uF81F", 63554));
         }
     }
 
     public override string QualifiedName {
         get {
-            return string.Concat(base.FullName, StringDecoder.Decrypt("", 58827), Scope.Name);
+            return string.Concat(base.FullName, StringDecoder.Decrypt("\uE590\uE596\uE5E7\uE5EB", 58827), Scope.Name);
         }
     }
 }
@@ -126,13 +126,13 @@ internal sealed class PointerTypeReference : WrappedTypeReference {
 
     public override string FullName {
         get {
-            return string.Concat(base.FullName, StringDecoder.Decrypt("", 63286));
+            return string.Concat(base.FullName, StringDecoder.Decrypt("\uF71C", 63286));
         }
     }
 
     public override string QualifiedName {
         get {
-            return string.Concat(base.FullName, StringDecoder.Decrypt("", 58737), Scope.Name);
+            return string.Concat(base.FullName, StringDecoder.Decrypt("\uE55B\uE55D\uE551", 58737), Scope.Name);
         }
     }
 }

@@ -1,11 +1,6 @@
-using LitJson;
-using ServerConnector;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using static LTP_CORE.Actions;
-using static LTP_CORE.ArrayActions;
-using static LTP_CORE.Logger;
 
 namespace IXRERIA
 {

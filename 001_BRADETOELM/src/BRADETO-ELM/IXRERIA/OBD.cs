@@ -1,6 +1,4 @@
 using J2534DotNet;
-using LTP_CORE;
-using ServerConnector;
 using System.Xml.XPath;
 
 using static IXRERIA.DB;

@@ -1,11 +1,12 @@
 using App.Binding;
-using Enums;
+using CYNEMEX;
 using J2534DotNet;
-using LitJson;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Xml;
 
 
 namespace IXRERIA
@@ -42,6 +43,13 @@ namespace IXRERIA
 		private string protocolName;
 
 		private Dictionary<string, string> settings;
+
+		public Connector(ELM327 elm)
+		{
+			this.interfaceType = Connector.InterfaceType.ELM;
+			this.elm = elm;
+			this.settings = new Dictionary<string, string>();
+		}
 
 		public int MaxTxPacketSize
 		{
@@ -98,5 +106,43 @@ namespace IXRERIA
 		public event ConnectorMessage InterfaceMessage;
 
 		public event Progress UpdateProgress;
+
+		public void LoadSettings(string fileName)
+		{
+			XmlDocument document = new XmlDocument();
+			document.Load(fileName);
+			foreach (XmlElement protocol in document.SelectNodes("/settings/protocol"))
+			{
+				this.settings[protocol.GetAttribute("name")] = protocol.InnerText.Trim();
+			}
+		}
+
+		public bool Connect(string protocol, string ids)
+		{
+			string[] id = ids.Split(',');
+			this.protocolName = protocol;
+			return this.elm.Send("ATSP" + this.settings[protocol]) == "OK"
+				&& this.elm.Send("ATSH" + id[0].Trim().PadLeft(3, '0')) == "OK"
+				&& this.elm.Send("ATCRA" + id[1].Trim().PadLeft(3, '0')) == "OK";
+		}
+
+		public string Request(string cmd, string arg, string data)
+		{
+			byte[] sent = SRT.HexStringToByte(cmd + arg);
+			byte[] answer;
+			try
+			{
+				answer = SRT.HexStringToByte(this.elm.Send(cmd + arg + data));
+			}
+			catch (FormatException)
+			{
+				return null;
+			}
+			if (answer.Length < sent.Length || answer[0] != sent[0] + DataTables.GetInt(4) || !answer.Skip(1).Take(sent.Length - 1).SequenceEqual(sent.Skip(1)))
+			{
+				return null;
+			}
+			return SRT.CharToHexStr(answer.Skip(sent.Length).ToArray());
+		}
 	}
 }

@@ -83,6 +83,11 @@ namespace IXRERIA
 
 		private System.Timers.Timer voltageTimer;
 
+		public ELM327(SerialPort serialPort)
+		{
+			this.serialPort = serialPort;
+		}
+
 		public string ParametersSummary
 		{
 			get;
@@ -120,7 +125,10 @@ namespace IXRERIA
 
 		public bool IsOpen
 		{
-			get;
+			get
+			{
+				return this.serialPort.IsOpen;
+			}
 		}
 
 		public bool Logging
@@ -260,5 +268,28 @@ namespace IXRERIA
 		public event ELM_Message ElmDataReceived;
 
 		public event ELM_Message ElmDataSended;
+
+		public void Open()
+		{
+			this.serialPort.NewLine = "\r";
+			this.serialPort.Open();
+			this.Version = this.Send("ATZ");
+			this.Send("ATE0");
+			this.Send("ATL0");
+		}
+
+		public string Send(string command)
+		{
+			this.serialPort.WriteLine(command);
+			this.ElmDataSended?.Invoke(command);
+			List<string> lines = new List<string>(this.serialPort.ReadTo(">").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+			if (lines.Count > 0 && lines[0] == command)
+			{
+				lines.RemoveAt(0);
+			}
+			string answer = string.Join(" ", lines);
+			this.ElmDataReceived?.Invoke(answer);
+			return answer;
+		}
 	}
 }

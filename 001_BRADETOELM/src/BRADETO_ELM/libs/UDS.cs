@@ -1,4 +1,3 @@
-using Enums;
 using J2534DotNet;
 using System.Collections.Generic;
 using System.IO.Compression;

@@ -22,7 +22,7 @@ namespace App.Binding
 			MemoryStream result = new MemoryStream();
 			if (compressed)
 			{
-				StateMachine.bug(reader.BaseStream, result);
+				Inflater.Inflate(reader.BaseStream, result);
 			}
 			else
 			{

@@ -1,0 +1,9 @@
+namespace App.Binding
+{
+	internal struct HuffmanCode
+	{
+		internal int Bits;
+
+		internal int Length;
+	}
+}

@@ -1,0 +1,13 @@
+namespace App.Binding
+{
+	internal sealed class HuffmanTree
+	{
+		internal bool IsLeaf;
+
+		internal int Symbol;
+
+		internal HuffmanTree Zero;
+
+		internal HuffmanTree One;
+	}
+}

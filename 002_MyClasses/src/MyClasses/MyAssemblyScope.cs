@@ -1,0 +1,6 @@
+#region	Directives
+#endregion
+
+internal class AssemblyScope {
+    public string Name { get; set; }
+}

@@ -1,0 +1,13 @@
+#region	Directives
+#endregion
+
+internal enum ElementType {
+    Plain,
+    NestedRef,
+    GenericInstance,
+    Array,
+    Pointer
+}
+
+internal enum HandlerKind {
+}
