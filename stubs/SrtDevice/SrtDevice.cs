@@ -56,43 +56,45 @@ namespace SrtStandIn
         static void Main(string[] args)
         {
             SrtDevice device = new SrtDevice(Bytes(args[2]), args.Length > 3 ? args[3] : "SRT STM32F103");
-            using (FileStream line = new FileStream(args[1], FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+            // One stream each way: a FileStream that reads and writes would write its read buffer back.
+            using (FileStream input = new FileStream(args[1], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream output = new FileStream(args[1], FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             {
-                if (args[0] == "elm") device.ServeElm(line);
-                else device.ServeUsb(line);
+                if (args[0] == "elm") device.ServeElm(input, output);
+                else device.ServeUsb(input, output);
             }
         }
 
         // Frames on the serial line: [n_hi, n_lo, payload(n)] both ways.
-        void ServeUsb(Stream line)
+        void ServeUsb(Stream input, Stream output)
         {
             while (true)
             {
-                byte[] head = ReadExactly(line, 2);
-                foreach (byte[] answer in Handle(ReadExactly(line, head[0] << 8 | head[1])))
+                byte[] head = ReadExactly(input, 2);
+                foreach (byte[] answer in Handle(ReadExactly(input, head[0] << 8 | head[1])))
                 {
-                    line.Write(new[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray(), 0, answer.Length + 2);
-                    line.Flush();
+                    output.Write(new[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray(), 0, answer.Length + 2);
+                    output.Flush();
                 }
             }
         }
 
         // Lines end with \r; each reply ends with the prompt '>'.
-        void ServeElm(Stream line)
+        void ServeElm(Stream input, Stream output)
         {
             bool echo = true;
             string header = "", filter = "";
-            StringBuilder text = new StringBuilder();
-            for (int c = line.ReadByte(); c >= 0; c = line.ReadByte())
+            StringBuilder received = new StringBuilder();
+            for (int c = input.ReadByte(); c >= 0; c = input.ReadByte())
             {
                 if (c == '\n') continue;
                 if (c != '\r')
                 {
-                    text.Append((char)c);
+                    received.Append((char)c);
                     continue;
                 }
-                string command = text.ToString().Trim().ToUpperInvariant();
-                text.Clear();
+                string command = received.ToString().Trim().ToUpperInvariant();
+                received.Clear();
                 string reply = "OK";
                 if (command == "ATZ")
                 {
@@ -104,9 +106,9 @@ namespace SrtStandIn
                 else if (command.StartsWith("ATSH")) header = command.Substring(4);
                 else if (command.StartsWith("ATCRA")) filter = command.Substring(5);
                 else if (command != "ATL0" && !command.StartsWith("ATSP")) reply = command.StartsWith("AT") ? "?" : HexLine(command, header == "001" && filter == "002");
-                byte[] output = Encoding.ASCII.GetBytes((echo ? command + "\r" : "") + reply + "\r\r>");
-                line.Write(output, 0, output.Length);
-                line.Flush();
+                byte[] text = Encoding.ASCII.GetBytes((echo ? command + "\r" : "") + reply + "\r\r>");
+                output.Write(text, 0, text.Length);
+                output.Flush();
             }
         }
 
@@ -235,7 +237,7 @@ namespace SrtStandIn
             uint requestId = (uint)(p[2] << 24 | p[3] << 16 | p[4] << 8 | p[5]);
             uint answerId = (uint)(p[6] << 24 | p[7] << 16 | p[8] << 8 | p[9]);
             if (p[1] != 1 || requestId != 0x7E0 || answerId != 0x7E8) return answers;
-            foreach (byte[] data in Ecu(p.Skip(14).Take(p[12] << 8 | p[13]).ToArray()))
+            foreach (byte[] data in Ecu(p.Skip(13).Take(p[11] << 8 | p[12]).ToArray()))
                 answers.Add(new byte[] { 0x02, p[1], p[10] }.Concat(BigEndian(answerId))
                     .Concat(new[] { (byte)(data.Length >> 8), (byte)data.Length }).Concat(data).ToArray());
             return answers;
