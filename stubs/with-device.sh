@@ -16,7 +16,7 @@ stop() {
 }
 trap stop EXIT
 gcc -shared -fPIC -O2 -o "$run/ptyshim.so" "$here/ptyshim/ptyshim.c" -ldl
-mcs -nologo -out:"$run/SrtDevice.exe" "$here/SrtDevice/SrtDevice.cs" >/dev/null
+mcs -nologo -out:"$run/SrtDevice.exe" "$here/SrtDevice/SrtDevice.cs"
 password=$(od -An -N4 -tx1 /dev/urandom | tr -d ' \n')
 for line in usb bt; do
   socat pty,raw,echo=0,link="$run/$line" pty,raw,echo=0,link="$run/$line-device" & pids+=($!)
