@@ -50,6 +50,13 @@ public class TypeReferenceTests
     }
 
     [Fact]
+    public void InvokeMemberBindsGenericMethod()
+    {
+        ReflectionBinder binder = new ReflectionBinder(typeof(int), new[] { typeof(int) });
+        Assert.Equal(5, typeof(Sample).InvokeMember("Echo", BindingFlags.InvokeMethod | Public, binder, new Sample(), new object[] { 5 }));
+    }
+
+    [Fact]
     public void BindsPropertyAndFieldByType()
     {
         ReflectionBinder binder = new ReflectionBinder(typeof(string));

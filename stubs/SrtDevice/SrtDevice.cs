@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace SrtStandIn
 {
@@ -65,7 +66,8 @@ namespace SrtStandIn
             }
         }
 
-        // Frames on the serial line: [n_hi, n_lo, payload(n)] both ways.
+        // Frames on the serial line: [n_hi, n_lo, payload(n)] both ways. Each frame goes out in two
+        // pieces, the second a moment later, as a device's USB packets arrive: a read can return early.
         void ServeUsb(Stream input, Stream output)
         {
             while (true)
@@ -73,7 +75,12 @@ namespace SrtStandIn
                 byte[] head = ReadExactly(input, 2);
                 foreach (byte[] answer in Handle(ReadExactly(input, head[0] << 8 | head[1])))
                 {
-                    output.Write(new[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray(), 0, answer.Length + 2);
+                    byte[] frame = new[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray();
+                    int first = 2 + answer.Length / 2;
+                    output.Write(frame, 0, first);
+                    output.Flush();
+                    Thread.Sleep(20);
+                    output.Write(frame, first, frame.Length - first);
                     output.Flush();
                 }
             }

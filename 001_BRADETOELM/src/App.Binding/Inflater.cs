@@ -345,7 +345,12 @@ namespace App.Binding
 
 			internal void ReadRaw(byte[] buffer, int offset, int count)
 			{
-				int read = this.stream.Read(buffer, offset, count);
+				int read = 0;
+				int got;
+				while (read < count && (got = this.stream.Read(buffer, offset + read, count - read)) > 0)
+				{
+					read += got;
+				}
 				this.BitPosition += (long)(read << 3);
 			}
 
@@ -383,7 +388,7 @@ namespace App.Binding
 				this.TotalWritten += (long)count;
 				if (count >= this.Size)
 				{
-					Array.Copy(data, offset, this.buffer, 0, this.Size);
+					Array.Copy(data, offset + count - this.Size, this.buffer, 0, this.Size);
 					this.position = 0;
 					return;
 				}

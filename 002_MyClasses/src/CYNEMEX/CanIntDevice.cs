@@ -458,23 +458,30 @@ namespace CYNEMEX
                 try
                 {
                     if (this.STM_AsyncRX == value) return;
+                    List<byte> answer;
                     if (value)
-                        this.Request(Commands.CAN_Forward, Arguments.SET_MODE_Mute);
+                        answer = this.Request(Commands.CAN_Forward, Arguments.SET_MODE_Mute);
                     else
-                        this.Request(Commands.CAN_Forward, Arguments.SET_MODE_Bypass);
-                    this.STM_AsyncRX = value;
+                        answer = this.Request(Commands.CAN_Forward, Arguments.SET_MODE_Bypass);
+                    if (answer != null) this.STM_AsyncRX = value;
                 }
                 catch (Exception ex)
                 {
+                    STM_DataReceivedEvent?.Invoke(ex.ToString());
                 }
             }
         }
 
         private void port_COM_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (!STM_AsyncRX) return;
-            if (port_COM.BytesToRead == 0) return;
-            AWaitForRX(ReadRX_COM()); //читаем из приемника и проверяем
+            List<byte> rx;
+            lock (port_COM)
+            {
+                if (!STM_AsyncRX) return;
+                if (port_COM.BytesToRead == 0) return;
+                rx = ReadRX_COM(); //читаем из приемника
+            }
+            AWaitForRX(rx); //и проверяем
         }
 
         private void ConfigPort_COM(string PortName)
@@ -489,6 +496,7 @@ namespace CYNEMEX
                 port_COM.WriteTimeout = DataTables.GetInt(97);
                 port_COM.NewLine = "\r\n";
                 port_COM.PortName = PortName;
+                port_COM.DataReceived -= port_COM_DataReceived;
                 port_COM.DataReceived += port_COM_DataReceived;
             }
             catch (TimeoutException)
@@ -833,7 +841,7 @@ namespace CYNEMEX
                 int cou = (timeout << 8) + port_COM.ReadByte();
 
                 byte[] rx = new byte[cou];
-                port_COM.Read(rx, 0, cou);
+                for (int got = 0; got < cou; got += port_COM.Read(rx, got, cou - got)) ;
 
                 if (STM_DataReceivedEvent != null)
                     STM_DataReceivedEvent(SRT.CharToHexStr(rx));
@@ -861,7 +869,7 @@ namespace CYNEMEX
                 int cou = (timeout << 8) + port_COM.ReadByte();
 
                 byte[] rx = new byte[cou];
-                port_COM.Read(rx, 0, cou);
+                for (int got = 0; got < cou; got += port_COM.Read(rx, got, cou - got)) ;
 
                 if (STM_DataReceivedEvent != null)
                     STM_DataReceivedEvent(SRT.CharToHexStr(rx));
@@ -952,6 +960,7 @@ namespace CYNEMEX
             if (!port_COM.IsOpen) return null;
 
             List<byte> b = new List<byte>();
+            Monitor.Enter(port_COM);
             bool b1 = STM_AsyncRX; STM_AsyncRX = false;
             try
             {
@@ -1026,6 +1035,7 @@ namespace CYNEMEX
             finally
             {
                 STM_AsyncRX = b1;
+                Monitor.Exit(port_COM);
             }
         }
 
@@ -1039,6 +1049,7 @@ namespace CYNEMEX
             if (!port_COM.IsOpen) return null;
             List<byte> b = new List<byte>();
 
+            Monitor.Enter(port_COM);
             bool b1 = STM_AsyncRX; STM_AsyncRX = false;
             try
             {
@@ -1084,8 +1095,8 @@ namespace CYNEMEX
                     }
                     if (b[0] != 0x02)
                         break;
-                    AWaitForDiag(b);
-                    if (b != null) break;
+                    AWaitForDiag(b); //обрабатываем диагностическую посылку и продолжаем ожидание ответа
+                    continue;
                 }
 
                 if (b[0] != (comand + DataTables.GetInt(4)))
@@ -1107,6 +1118,7 @@ namespace CYNEMEX
             finally
             {
                 STM_AsyncRX = b1;
+                Monitor.Exit(port_COM);
             }
         }
     }

@@ -97,7 +97,7 @@ class DiagSession
             _session_cmd = new List<Byte>();
             if(data[DataTables.GetInt(47)] > DataTables.GetInt(33))
             {
-                return DataTables.GetInt(6) != 0;
+                return DataTables.GetInt(5) != 0;
             }
             for (int i = DataTables.GetInt(5); i < data[DataTables.GetInt(47)]; i += DataTables.GetInt(6))
             {

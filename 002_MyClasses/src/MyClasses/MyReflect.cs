@@ -37,7 +37,7 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
         Object value, System.Globalization.CultureInfo culture) {
         
         for (int i=0; i < match.Length; i++) {
-            if (match[i].FieldType.Equals(value.GetType())) {
+            if (value != null && match[i].FieldType.Equals(value.GetType())) {
                 return match[i];
             }
         }
@@ -49,12 +49,21 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
         ref Object[] args, System.Reflection.ParameterModifier[] modifiers, System.Globalization.CultureInfo culture, String[] names, out Object state) {
         state = null;
         
-        foreach (MethodBase method in match) {
-            var parameters = method.GetParameters();
+        foreach (MethodBase candidate in match) {
+            MethodBase method = candidate;
             
             if (isMethod != method.IsGenericMethodDefinition) {
                 continue;
             }
+            if (isMethod) {
+                try {
+                    method = ((MethodInfo)method).MakeGenericMethod(typeParameters);
+                }
+                catch (Exception) {
+                    continue;
+                }
+            }
+            var parameters = method.GetParameters();
             //for method with parameters <method>(param, ...)
             if (ParametersMatch(parameters, args)) {
                 return method;
@@ -130,7 +139,7 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
 
         //Validate that all the actual argument types specified can be applied to the formal parameter types
         for (int i=0; i < parameters.Length; i++) {
-            if (!parameters[i].ParameterType.Equals(args[i].GetType())) {
+            if (args[i] == null || !parameters[i].ParameterType.Equals(args[i].GetType())) {
                 return false;
             }
         }

@@ -10,10 +10,8 @@ namespace App.Binding
 			reader.ReadBoolean();
 			bool compressed = reader.ReadBoolean();
 			int length = reader.ReadUInt16();
-			byte[] header = new byte[length];
-			reader.Read(header, 0, length);
-			byte[] key = new byte[4];
-			reader.Read(key, 0, 4);
+			byte[] header = reader.ReadBytes(length);
+			byte[] key = reader.ReadBytes(4);
 			for (int index = 0; index < length; index++)
 			{
 				header[index] ^= key[index % 4];
