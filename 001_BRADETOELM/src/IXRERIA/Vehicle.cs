@@ -1,10 +1,4 @@
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
-using System.Globalization;
-using System.Resources;
-using System.Runtime.CompilerServices;
 
 namespace IXRERIA{
     public class Vehicle{
@@ -78,26 +72,5 @@ namespace IXRERIA{
         private bool far{ get; }
         public string VIN{ get; }
         public string Mileage{ get; }
-    }
-}
-
-namespace IXRERIA.Properties{
-    [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
-    [DebuggerNonUserCode]
-    [CompilerGenerated]
-    class Resources{
-        private static ResourceManager resourceMan;
-
-        private static CultureInfo resourceCulture;
-
-        [EditorBrowsable(EditorBrowsableState.Advanced)]
-        internal static ResourceManager ResourceManager => resourceMan ?? (resourceMan =
-            new ResourceManager("IXRERIA.Properties.Resources", typeof(Resources).Assembly));
-
-        [EditorBrowsable(EditorBrowsableState.Advanced)]
-        internal static CultureInfo Culture{
-            get => resourceCulture;
-            set => resourceCulture = value;
-        }
     }
 }
