@@ -18,8 +18,4 @@ namespace J2534DotNet
 	public enum ProtocolID
 	{
 	}
-
-	public enum ProtocolId
-	{
-	}
 }

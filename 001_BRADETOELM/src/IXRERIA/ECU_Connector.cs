@@ -13,7 +13,7 @@ namespace IXRERIA
 			set;
 		}
 
-		public ProtocolId Protocol
+		public ProtocolID Protocol
 		{
 			get;
 			set;
