@@ -19,17 +19,16 @@ namespace App.Binding
 			{
 				if (first != second)
 				{
-					int num = this.keys[first];
-					int num2 = this.keys[first].CompareTo(this.keys[second]);
-					if (num2 > 0)
+					int key = this.keys[first];
+					if (key.CompareTo(this.keys[second]) > 0)
 					{
 						this.keys[first] = this.keys[second];
-						this.keys[second] = num;
+						this.keys[second] = key;
 						if (this.values != null)
 						{
-							int num3 = this.values[first];
+							int value = this.values[first];
 							this.values[first] = this.values[second];
-							this.values[second] = num3;
+							this.values[second] = value;
 						}
 					}
 				}
@@ -107,7 +106,7 @@ namespace App.Binding
 					indices[i] = i;
 				}
 				int[] sorted = new int[frequencies.Length];
-				System.Array.Copy(frequencies, sorted, frequencies.Length);
+				Array.Copy(frequencies, sorted, frequencies.Length);
 				DeflateTables.ParallelSorter sorter = new DeflateTables.ParallelSorter(sorted, indices);
 				sorter.QuickSort(0, sorted.Length - 1);
 				int start = 0;
@@ -116,7 +115,7 @@ namespace App.Binding
 					start++;
 				}
 				int[] nonZero = new int[sorted.Length - start];
-				System.Array.Copy(sorted, start, nonZero, 0, nonZero.Length);
+				Array.Copy(sorted, start, nonZero, 0, nonZero.Length);
 				int[] lengths = (nonZero.Length == 0) ? new int[0] : ((nonZero.Length != 1) ? DeflateTables.HuffmanTreeBuilder.PackageMerge(nonZero, maxLength) : new int[]
 				{
 					1
@@ -175,30 +174,30 @@ namespace App.Binding
 
 			private static int[] Merge(int[] first, int[] second)
 			{
-				int[] array = new int[first.Length + second.Length];
+				int[] merged = new int[first.Length + second.Length];
 				int i = 0;
 				int j = 0;
-				int num = 0;
+				int next = 0;
 				while (i < first.Length && j < second.Length)
 				{
 					if (first[i] < second[j])
 					{
-						array[num++] = first[i++];
+						merged[next++] = first[i++];
 					}
 					else
 					{
-						array[num++] = second[j++];
+						merged[next++] = second[j++];
 					}
 				}
 				while (i < first.Length)
 				{
-					array[num++] = first[i++];
+					merged[next++] = first[i++];
 				}
 				while (j < second.Length)
 				{
-					array[num++] = second[j++];
+					merged[next++] = second[j++];
 				}
-				return array;
+				return merged;
 			}
 		}
 
@@ -284,16 +283,16 @@ namespace App.Binding
 				258
 			};
 			DeflateTables.LengthExtraBits = new int[29];
-			int num = 8;
-			int num2 = 0;
-			while (num < 28)
+			int lengthCode = 8;
+			int lengthBits = 0;
+			while (lengthCode < 28)
 			{
-				if (num % 4 == 0)
+				if (lengthCode % 4 == 0)
 				{
-					num2++;
+					lengthBits++;
 				}
-				DeflateTables.LengthExtraBits[num] = num2;
-				num++;
+				DeflateTables.LengthExtraBits[lengthCode] = lengthBits;
+				lengthCode++;
 			}
 			DeflateTables.DistanceBase = new int[]
 			{
@@ -329,16 +328,16 @@ namespace App.Binding
 				24577
 			};
 			DeflateTables.DistanceExtraBits = new int[30];
-			int num3 = 4;
-			int num4 = 0;
-			while (num3 < 30)
+			int distanceCode = 4;
+			int distanceBits = 0;
+			while (distanceCode < 30)
 			{
-				if (num3 % 2 == 0)
+				if (distanceCode % 2 == 0)
 				{
-					num4++;
+					distanceBits++;
 				}
-				DeflateTables.DistanceExtraBits[num3] = num4;
-				num3++;
+				DeflateTables.DistanceExtraBits[distanceCode] = distanceBits;
+				distanceCode++;
 			}
 			for (int i = 0; i <= 143; i++)
 			{
@@ -370,69 +369,69 @@ namespace App.Binding
 
 		internal static int DotProduct(int[] first, int[] second)
 		{
-			int num2 = 0;
+			int sum = 0;
 			for (int i = 0; i < first.Length; i++)
 			{
-				num2 += first[i] * second[i];
+				sum += first[i] * second[i];
 			}
-			return num2;
+			return sum;
 		}
 
 		internal static int CalculateBitCost(int[] literalCounts, int[] distanceCounts)
 		{
-			int num = 0;
+			int cost = 0;
 			for (int i = 0; i < literalCounts.Length; i++)
 			{
-				num += literalCounts[i] * DeflateTables.FixedLiteralCodes[i].Length;
+				cost += literalCounts[i] * DeflateTables.FixedLiteralCodes[i].Length;
 			}
 			for (int j = 0; j < distanceCounts.Length; j++)
 			{
-				num += distanceCounts[j] * DeflateTables.FixedDistanceCodes[j].Length;
+				cost += distanceCounts[j] * DeflateTables.FixedDistanceCodes[j].Length;
 			}
-			return num;
+			return cost;
 		}
 
 		internal static HuffmanCode[] CreateCodeTable(int[] lengths)
 		{
-			HuffmanCode[] array = new HuffmanCode[lengths.Length];
+			HuffmanCode[] codes = new HuffmanCode[lengths.Length];
 			for (int i = 0; i < lengths.Length; i++)
 			{
-				array[i].Length = lengths[i];
+				codes[i].Length = lengths[i];
 			}
-			DeflateTables.AssignCanonicalCodes(array);
-			return array;
+			DeflateTables.AssignCanonicalCodes(codes);
+			return codes;
 		}
 
 		internal static void AssignCanonicalCodes(HuffmanCode[] codes)
 		{
-			int num = codes[0].Length;
+			int maxLength = codes[0].Length;
 			for (int i = 1; i < codes.Length; i++)
 			{
-				if (num < codes[i].Length)
+				if (maxLength < codes[i].Length)
 				{
-					num = codes[i].Length;
+					maxLength = codes[i].Length;
 				}
 			}
-			int[] array = new int[num + 1];
+			int[] lengthCounts = new int[maxLength + 1];
 			for (int j = 0; j < codes.Length; j++)
 			{
-				array[codes[j].Length]++;
+				lengthCounts[codes[j].Length]++;
 			}
-			int[] array2 = new int[num + 1];
-			int num4 = 0;
-			array[0] = 0;
-			for (int k = 1; k <= num; k++)
+			int[] nextCode = new int[maxLength + 1];
+			int code = 0;
+			lengthCounts[0] = 0;
+			for (int k = 1; k <= maxLength; k++)
 			{
-				num4 = num4 + array[k - 1] << 1;
-				array2[k] = num4;
+				code = code + lengthCounts[k - 1] << 1;
+				nextCode[k] = code;
 			}
 			for (int l = 0; l < codes.Length; l++)
 			{
-				int num5 = codes[l].Length;
-				if (num5 != 0)
+				int length = codes[l].Length;
+				if (length != 0)
 				{
-					codes[l].Bits = array2[num5];
-					array2[num5]++;
+					codes[l].Bits = nextCode[length];
+					nextCode[length]++;
 				}
 			}
 		}
@@ -448,8 +447,8 @@ namespace App.Binding
 
 		internal static HuffmanTree BuildTree(HuffmanCode[] codes)
 		{
-			int num = 0;
-			DeflateTables.TreeEntry[] array = new DeflateTables.TreeEntry[codes.Length];
+			int count = 0;
+			DeflateTables.TreeEntry[] entries = new DeflateTables.TreeEntry[codes.Length];
 			for (int i = 0; i < codes.Length; i++)
 			{
 				if (codes[i].Length > 0)
@@ -457,10 +456,10 @@ namespace App.Binding
 					DeflateTables.TreeEntry entry = default(DeflateTables.TreeEntry);
 					entry.Code = codes[i];
 					entry.Position = (ushort)i;
-					array[num++] = entry;
+					entries[count++] = entry;
 				}
 			}
-			return DeflateTables.BuildNode(array, num, 0, 0);
+			return DeflateTables.BuildNode(entries, count, 0, 0);
 		}
 
 		private static HuffmanTree BuildNode(DeflateTables.TreeEntry[] entries, int count, int prefix, int depth)
@@ -510,26 +509,26 @@ namespace App.Binding
 
 		internal static void GetLengthSymbol(int length, out int symbol, out int extraValue, out int extraBits)
 		{
-			int num = Array.BinarySearch<int>(DeflateTables.LengthBase, length);
-			if (num < 0)
+			int index = Array.BinarySearch(DeflateTables.LengthBase, length);
+			if (index < 0)
 			{
-				num = ~num - 1;
+				index = ~index - 1;
 			}
-			symbol = num + 257;
-			extraValue = length - DeflateTables.LengthBase[num];
-			extraBits = DeflateTables.LengthExtraBits[num];
+			symbol = index + 257;
+			extraValue = length - DeflateTables.LengthBase[index];
+			extraBits = DeflateTables.LengthExtraBits[index];
 		}
 
 		internal static void GetDistanceSymbol(int distance, out int symbol, out int extraValue, out int extraBits)
 		{
-			int num = Array.BinarySearch<int>(DeflateTables.DistanceBase, distance);
-			if (num < 0)
+			int index = Array.BinarySearch(DeflateTables.DistanceBase, distance);
+			if (index < 0)
 			{
-				num = ~num - 1;
+				index = ~index - 1;
 			}
-			symbol = num;
-			extraValue = distance - DeflateTables.DistanceBase[num];
-			extraBits = DeflateTables.DistanceExtraBits[num];
+			symbol = index;
+			extraValue = distance - DeflateTables.DistanceBase[index];
+			extraBits = DeflateTables.DistanceExtraBits[index];
 		}
 
 		public DeflateTables()

@@ -336,7 +336,7 @@ namespace App.Binding
 			{
 				if (this.bitsAvailable != this.bitsConsumed)
 				{
-					this.BitPosition += (long)(this.bitsAvailable - this.bitsConsumed);
+					this.BitPosition += this.bitsAvailable - this.bitsConsumed;
 				}
 				this.bitsAvailable = 0;
 				this.bitsConsumed = 0;
@@ -351,7 +351,7 @@ namespace App.Binding
 				{
 					read += got;
 				}
-				this.BitPosition += (long)(read << 3);
+				this.BitPosition += read << 3;
 			}
 
 			private uint bitBuffer;
@@ -385,7 +385,7 @@ namespace App.Binding
 
 			internal void WriteBytes(byte[] data, int offset, int count)
 			{
-				this.TotalWritten += (long)count;
+				this.TotalWritten += count;
 				if (count >= this.Size)
 				{
 					Array.Copy(data, offset + count - this.Size, this.buffer, 0, this.Size);

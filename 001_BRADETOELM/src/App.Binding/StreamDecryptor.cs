@@ -4,9 +4,9 @@ namespace App.Binding
 {
 	internal class StreamDecryptor
 	{
-		public static MemoryStream DecryptStream(Stream p)
+		public static MemoryStream DecryptStream(Stream input)
 		{
-			BinaryReader reader = new BinaryReader(p);
+			BinaryReader reader = new BinaryReader(input);
 			reader.ReadBoolean();
 			bool compressed = reader.ReadBoolean();
 			int length = reader.ReadUInt16();
@@ -30,17 +30,17 @@ namespace App.Binding
 			return result;
 		}
 
-		private static void CopyStream(Stream p, Stream ar)
+		private static void CopyStream(Stream input, Stream output)
 		{
-			byte[] array = new byte[4096];
+			byte[] buffer = new byte[4096];
 			while (true)
 			{
-				int num = p.Read(array, 0, array.Length);
-				if (num <= 0)
+				int read = input.Read(buffer, 0, buffer.Length);
+				if (read <= 0)
 				{
 					break;
 				}
-				ar.Write(array, 0, num);
+				output.Write(buffer, 0, read);
 			}
 		}
 	}
