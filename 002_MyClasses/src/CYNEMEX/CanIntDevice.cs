@@ -35,25 +35,25 @@ namespace CYNEMEX
         {
             add
             {
-                CanIntDevice.STM_Message STM_Message = this.STM_DataReceivedEvent;
-                CanIntDevice.STM_Message stmMessage;
+                CanIntDevice.STM_Message handler = this.STM_DataReceivedEvent;
+                CanIntDevice.STM_Message previous;
                 do
                 {
-                    stmMessage = STM_Message;
-                    STM_Message = Interlocked.CompareExchange<STM_Message>(ref this.STM_DataReceivedEvent, stmMessage + value, stmMessage);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_Message>(ref this.STM_DataReceivedEvent, previous + value, previous);
                 }
-                while (STM_Message != stmMessage);
+                while (handler != previous);
             }
             remove
             {
-                CanIntDevice.STM_Message STM_Message = this.STM_DataReceivedEvent;
-                CanIntDevice.STM_Message stmMessage;
+                CanIntDevice.STM_Message handler = this.STM_DataReceivedEvent;
+                CanIntDevice.STM_Message previous;
                 do
                 {
-                    stmMessage = STM_Message;
-                    STM_Message = Interlocked.CompareExchange<STM_Message>(ref this.STM_DataReceivedEvent, stmMessage - value, stmMessage);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_Message>(ref this.STM_DataReceivedEvent, previous - value, previous);
                 }
-                while (STM_Message != stmMessage);
+                while (handler != previous);
             }
         }
 
@@ -61,25 +61,25 @@ namespace CYNEMEX
         {
             add
             {
-                CanIntDevice.STM_CANMsg CanMsg1 = this.STM_CanMsgEvent;
-                CanIntDevice.STM_CANMsg CanMsg2;
+                CanIntDevice.STM_CANMsg handler = this.STM_CanMsgEvent;
+                CanIntDevice.STM_CANMsg previous;
                 do
                 {
-                    CanMsg2 = CanMsg1;
-                    CanMsg1 = Interlocked.CompareExchange<STM_CANMsg>(ref this.STM_CanMsgEvent, CanMsg2 + value, CanMsg2);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_CANMsg>(ref this.STM_CanMsgEvent, previous + value, previous);
                 }
-                while (CanMsg1 != CanMsg2);
+                while (handler != previous);
             }
             remove
             {
-                CanIntDevice.STM_CANMsg CanMsg1 = this.STM_CanMsgEvent;
-                CanIntDevice.STM_CANMsg CanMsg2;
+                CanIntDevice.STM_CANMsg handler = this.STM_CanMsgEvent;
+                CanIntDevice.STM_CANMsg previous;
                 do
                 {
-                    CanMsg2 = CanMsg1;
-                    CanMsg1 = Interlocked.CompareExchange<STM_CANMsg>(ref this.STM_CanMsgEvent, CanMsg2 - value, CanMsg2);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_CANMsg>(ref this.STM_CanMsgEvent, previous - value, previous);
                 }
-                while (CanMsg1 != CanMsg2);
+                while (handler != previous);
             }
         }
 
@@ -87,25 +87,25 @@ namespace CYNEMEX
         {
             add
             {
-                CanIntDevice.STM_DiagMsg CanMsg1 = this.STM_DIAG;
-                CanIntDevice.STM_DiagMsg CanMsg2;
+                CanIntDevice.STM_DiagMsg handler = this.STM_DIAG;
+                CanIntDevice.STM_DiagMsg previous;
                 do
                 {
-                    CanMsg2 = CanMsg1;
-                    CanMsg1 = Interlocked.CompareExchange<STM_DiagMsg>(ref this.STM_DIAG, CanMsg2 + value, CanMsg2);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_DiagMsg>(ref this.STM_DIAG, previous + value, previous);
                 }
-                while (CanMsg1 != CanMsg2);
+                while (handler != previous);
             }
             remove
             {
-                CanIntDevice.STM_DiagMsg CanMsg1 = this.STM_DIAG;
-                CanIntDevice.STM_DiagMsg CanMsg2;
+                CanIntDevice.STM_DiagMsg handler = this.STM_DIAG;
+                CanIntDevice.STM_DiagMsg previous;
                 do
                 {
-                    CanMsg2 = CanMsg1;
-                    CanMsg1 = Interlocked.CompareExchange<STM_DiagMsg>(ref this.STM_DIAG, CanMsg2 - value, CanMsg2);
+                    previous = handler;
+                    handler = Interlocked.CompareExchange<STM_DiagMsg>(ref this.STM_DIAG, previous - value, previous);
                 }
-                while (CanMsg1 != CanMsg2);
+                while (handler != previous);
             }
         }
 
@@ -295,7 +295,7 @@ namespace CYNEMEX
             try
             {
                 List<byte> byteList = this.Request(Commands.RAM_VAR_32, "00" + _number);
-                return ((int)byteList[0] << 24) + ((int)byteList[1] << 16) + ((int)byteList[2] << 8) + (int)byteList[3];
+                return (byteList[0] << 24) + (byteList[1] << 16) + (byteList[2] << 8) + byteList[3];
             }
             catch (Exception ex)
             {
@@ -308,7 +308,7 @@ namespace CYNEMEX
             try
             {
                 List<byte> byteList = this.Request(Commands.NVM_VAR_32, "000" + _number);
-                return ((int)byteList[0] << 24) + ((int)byteList[1] << 16) + ((int)byteList[2] << 8) + (int)byteList[3];
+                return (byteList[0] << 24) + (byteList[1] << 16) + (byteList[2] << 8) + byteList[3];
             }
             catch (Exception ex)
             {
@@ -321,7 +321,7 @@ namespace CYNEMEX
             try
             {
                 List<byte> byteList = this.Request(Commands.NVM_VAR_16, "0" + _number);
-                return ((int)byteList[0] << 8) + (int)byteList[1];
+                return (byteList[0] << 8) + byteList[1];
             }
             catch (Exception ex)
             {
@@ -836,16 +836,16 @@ namespace CYNEMEX
         {
             try
             {
-                int timeout = port_COM.ReadByte();
+                int high = port_COM.ReadByte();
                 //длина данных
-                int cou = (timeout << 8) + port_COM.ReadByte();
+                int length = (high << 8) + port_COM.ReadByte();
 
-                byte[] rx = new byte[cou];
-                for (int got = 0; got < cou; got += port_COM.Read(rx, got, cou - got)) ;
+                byte[] rx = new byte[length];
+                for (int got = 0; got < length; got += port_COM.Read(rx, got, length - got)) ;
 
                 if (STM_DataReceivedEvent != null)
                     STM_DataReceivedEvent(SRT.CharToHexStr(rx));
-                return rx.ToList<byte>();
+                return rx.ToList();
             }
             catch (TimeoutException ex)
             {
@@ -860,20 +860,20 @@ namespace CYNEMEX
 
         private List<byte> ReadRX_COM(int t) //чтение входящего сообщения
         {
-            int ttt = port_COM.ReadTimeout;
+            int readTimeout = port_COM.ReadTimeout;
             port_COM.ReadTimeout = t;
             try
             {
-                int timeout = port_COM.ReadByte();
+                int high = port_COM.ReadByte();
                 //длина данных
-                int cou = (timeout << 8) + port_COM.ReadByte();
+                int length = (high << 8) + port_COM.ReadByte();
 
-                byte[] rx = new byte[cou];
-                for (int got = 0; got < cou; got += port_COM.Read(rx, got, cou - got)) ;
+                byte[] rx = new byte[length];
+                for (int got = 0; got < length; got += port_COM.Read(rx, got, length - got)) ;
 
                 if (STM_DataReceivedEvent != null)
                     STM_DataReceivedEvent(SRT.CharToHexStr(rx));
-                return rx.ToList<byte>();
+                return rx.ToList();
             }
             catch (TimeoutException ex)
             {
@@ -884,7 +884,7 @@ namespace CYNEMEX
                 STM_DataReceivedEvent?.Invoke(ex.Message);
             }
             finally
-            { port_COM.ReadTimeout = ttt; }
+            { port_COM.ReadTimeout = readTimeout; }
             return null;
         }
 
@@ -943,7 +943,7 @@ namespace CYNEMEX
             byte[] bytes2 = BitConverter.GetBytes(_CID);
             buffer[0] = bytes1[1];
             buffer[1] = bytes1[0];
-            buffer[2] = (byte)1;
+            buffer[2] = 1;
             buffer[3] = _interface;
             buffer[4] = IDE;
             buffer[5] = bytes2[3];
@@ -961,7 +961,7 @@ namespace CYNEMEX
 
             List<byte> b = new List<byte>();
             Monitor.Enter(port_COM);
-            bool b1 = STM_AsyncRX; STM_AsyncRX = false;
+            bool asyncRX = STM_AsyncRX; STM_AsyncRX = false;
             try
             {
 
@@ -976,7 +976,7 @@ namespace CYNEMEX
 
                 buffer[0] = bytes1[1];//заголовок
                 buffer[1] = bytes1[0];
-                buffer[2] = (byte)0x02;//айди посылки
+                buffer[2] = 0x02;//айди посылки
 
                 buffer[3] = _interface;//интерфейс
 
@@ -1034,7 +1034,7 @@ namespace CYNEMEX
             }
             finally
             {
-                STM_AsyncRX = b1;
+                STM_AsyncRX = asyncRX;
                 Monitor.Exit(port_COM);
             }
         }
@@ -1050,7 +1050,7 @@ namespace CYNEMEX
             List<byte> b = new List<byte>();
 
             Monitor.Enter(port_COM);
-            bool b1 = STM_AsyncRX; STM_AsyncRX = false;
+            bool asyncRX = STM_AsyncRX; STM_AsyncRX = false;
             try
             {
                 byte c = 2;
@@ -1117,7 +1117,7 @@ namespace CYNEMEX
             }
             finally
             {
-                STM_AsyncRX = b1;
+                STM_AsyncRX = asyncRX;
                 Monitor.Exit(port_COM);
             }
         }
