@@ -161,7 +161,7 @@ public class UsbDeviceTests : IDisposable
         {
             TargetId = 0x7E0,
             SourceId = 0x7E8,
-            Status = 0,
+            IDE = 0,
             Payload = new List<byte> { 0x22, 0xF1, 0x90 },
             ExtraData = new List<byte> { 0x11, 0x01 }
         };
@@ -171,7 +171,7 @@ public class UsbDeviceTests : IDisposable
         Assert.True(session.ReadResponse());
         Assert.Equal(0x7E0u, session.TargetId);
         Assert.Equal(0x7E8u, session.SourceId);
-        Assert.Equal(0, session.Status);
+        Assert.Equal(0, session.IDE);
         Assert.Equal(new byte[] { 0x22, 0xF1, 0x90 }, session.Payload);
         Assert.Equal(new byte[] { 0x11, 0x01 }, session.ExtraData);
         Assert.True(session.HasCompleteResponse());

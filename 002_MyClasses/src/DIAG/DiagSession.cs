@@ -10,14 +10,14 @@ class DiagSession
 
     private Boolean _extended_id;
     private Boolean _status;
-    private Byte _ecu_id;
+    private Byte _ide;
     private Int16 _sequence_number;
     private UInt32 _tx_id;
     private UInt32 _rx_id;
     private List<Byte> _session_cmd;
     private List<Byte> _reset_cmd;
     private List<Byte> _identification_doid;
-    Byte _flag = (Byte)DataTables.GetInt(6);
+    Byte _can_interface = (Byte)DataTables.GetInt(6);
 
     private Byte ID_INTERFACE
     {
@@ -26,7 +26,7 @@ class DiagSession
     }
     public Boolean Ack { get { return _extended_id; } set { _extended_id = value; } }
     public Boolean IsConnected { get { return _status; } set { _status = value; } }
-    public Byte Status { get { return _ecu_id; } set { _ecu_id = value; } }
+    public Byte IDE { get { return _ide; } set { _ide = value; } }
     public Int16 SequenceNumber { get { return _sequence_number; } set { _sequence_number = value; } }
     public UInt32 SourceId { get { return _rx_id; } set { _rx_id = value; } }
     public UInt32 TargetId { get { return _tx_id; } set { _tx_id = value; } }
@@ -51,15 +51,15 @@ class DiagSession
         return _reset_cmd.Count > DataTables.GetInt(5);
     }
 
-    private void flag_mod()
+    private void switch_can_interface()
     {
-        if(_flag == DataTables.GetInt(6))
+        if(_can_interface == DataTables.GetInt(6))
         {
-            _flag = (Byte)DataTables.GetInt(13);
+            _can_interface = (Byte)DataTables.GetInt(13);
         }
         else
         {
-            _flag = (Byte)DataTables.GetInt(6);
+            _can_interface = (Byte)DataTables.GetInt(6);
         }
     }
 
@@ -80,7 +80,7 @@ class DiagSession
                 Ack = DataTables.GetInt(5) != 0;
             }
 
-            Status = data[DataTables.GetInt(13)];
+            IDE = data[DataTables.GetInt(13)];
             
             byte[] tx = new byte[DataTables.GetInt(19)];
             tx[DataTables.GetInt(5)] = data[DataTables.GetInt(27)];
@@ -130,7 +130,7 @@ class DiagSession
             aux.Add((Byte)DataTables.GetInt(5));
         }
         aux.Add((Byte)DataTables.GetInt(5));
-        aux.Add(Status);
+        aux.Add(IDE);
         aux.AddRange(BitConverter.GetBytes(TargetId).Reverse());
         aux.AddRange(BitConverter.GetBytes(SourceId).Reverse());
         aux.Add(Convert.ToByte(_session_cmd.Count() + DataTables.GetInt(6)));
@@ -151,17 +151,17 @@ class DiagSession
 
     public Boolean RequestDiagnostics()
     {
-        var msg_test = _can.DIAG_Request(_flag, TargetId, SourceId, Status, new List<Byte>() { (Byte)DataTables.GetInt(57), (Byte)DataTables.GetInt(16) });
+        var msg_test = _can.DIAG_Request(_can_interface, TargetId, SourceId, IDE, new List<Byte>() { (Byte)DataTables.GetInt(57), (Byte)DataTables.GetInt(16) });
         if (msg_test == null)
         {
-            flag_mod();
-            msg_test = _can.DIAG_Request(_flag, TargetId, SourceId, Status, new List<Byte>() { (Byte)DataTables.GetInt(57), (Byte)DataTables.GetInt(16) });
+            switch_can_interface();
+            msg_test = _can.DIAG_Request(_can_interface, TargetId, SourceId, IDE, new List<Byte>() { (Byte)DataTables.GetInt(57), (Byte)DataTables.GetInt(16) });
         }
         if (msg_test != null)
         {
             if (msg_test.Data[DataTables.GetInt(5)] == DataTables.GetInt(91))
             {
-                msg_test = _can.DIAG_Request(_flag, TargetId, SourceId, Status, _session_cmd.ToList());
+                msg_test = _can.DIAG_Request(_can_interface, TargetId, SourceId, IDE, _session_cmd.ToList());
                 if (msg_test != null)
                 {
                     if (msg_test.Data[DataTables.GetInt(5)] == (_session_cmd[DataTables.GetInt(5)] + DataTables.GetInt(4)))
