@@ -10,7 +10,7 @@
 internal sealed class ReflectionBinder : System.Reflection.Binder {
     private Type returnType;
     private Type[] typeParameters;
-    private bool isMethod;
+    private bool isGeneric;
     
     public ReflectionBinder(Type returnType) {
         this.returnType = returnType;
@@ -19,7 +19,7 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
     public ReflectionBinder(Type returnType, Type[] typeParameters) {
         this.returnType = returnType;
         this.typeParameters = typeParameters;
-        isMethod = (typeParameters != null) && (typeParameters.Length > 0);
+        isGeneric = (typeParameters != null) && (typeParameters.Length > 0);
     }
     
     #region Overridden binder methods
@@ -52,10 +52,10 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
         foreach (MethodBase candidate in match) {
             MethodBase method = candidate;
             
-            if (isMethod != method.IsGenericMethodDefinition) {
+            if (isGeneric != method.IsGenericMethodDefinition) {
                 continue;
             }
-            if (isMethod) {
+            if (isGeneric) {
                 try {
                     method = ((MethodInfo)method).MakeGenericMethod(typeParameters);
                 }
@@ -98,14 +98,14 @@ internal sealed class ReflectionBinder : System.Reflection.Binder {
             MethodBase member = candidate;
             var method = member as MethodInfo;
             
-            if (isMethod != member.IsGenericMethodDefinition) {
+            if (isGeneric != member.IsGenericMethodDefinition) {
                 continue;
             }
-            if (isMethod && member.GetGenericArguments().Length != typeParameters.Length) {
+            if (isGeneric && member.GetGenericArguments().Length != typeParameters.Length) {
                 continue;
             }
             if (method != null) {
-                if (isMethod) {
+                if (isGeneric) {
                     try {
                         member = method = method.MakeGenericMethod(typeParameters);
                     }
